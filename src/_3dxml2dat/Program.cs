@@ -647,7 +647,7 @@ namespace _3dxml2dat
             if (outputFileName == ""){
                 // The default output name is the input's full directory plus its base name with
                 // ".dat".
-                outputFileName = Path.GetDirectoryName(Path.GetFullPath(inputFileName))+"\\"+ Path.GetFileNameWithoutExtension(inputFileName) + ".dat";
+                outputFileName = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(inputFileName)), Path.GetFileNameWithoutExtension(inputFileName) + ".dat");
             }
             log.InfoFormat("Input File Name: {0}", inputFileName);
             log.InfoFormat("Output File Name: {0}", outputFileName);
@@ -672,6 +672,12 @@ namespace _3dxml2dat
                     v1.V = representation.positions[strip[i]].Clone();
                     v2.V = representation.positions[strip[i + 1]].Clone();
                     v3.V = representation.positions[strip[i + 2]].Clone(); 
+                    // Triangles with two equal corners are skipped, because strips use them as
+                    // joins. Their edges are not offered as optional lines.
+                    if (v1.V.Equals(v2.V) || v2.V.Equals(v3.V) || v3.V.Equals(v1.V)){
+                        Console.Write("-");
+                        continue;
+                    }
                     // Normals are only used when there is exactly one per position. If
                     // ParseNormals failed or the counts differ, no normals are set and no edges or
                     // optional lines are produced.
@@ -684,18 +690,12 @@ namespace _3dxml2dat
                         optionalLines.Add(new OptionalLine(v2, v3, v1));
                         optionalLines.Add(new OptionalLine(v3, v1, v2));
                     }
-                    // Triangles with two equal corners are skipped, because strips use them as
-                    // joins. Their edges were still offered as optional lines above.
-                    if (v1.V.Equals(v2.V) || v2.V.Equals(v3.V) || v3.V.Equals(v1.V)){
-                        Console.Write("-");
-                    }else{
-                        // In a strip, the winding alternates from one triangle to the next.
-                        // Even-indexed triangles are flipped so that all faces keep the same
-                        // orientation under BFC CERTIFY CCW.
-                        Triangle t = i % 2 == 0 ? new Triangle(v1, v3, v2) : new Triangle(v1, v2, v3); //Flip triangle direction
-                        triangleList.Add(t);
-                        Console.Write("s");
-                    }
+                    // In a strip, the winding alternates from one triangle to the next.
+                    // Odd-indexed triangles are flipped so that all faces keep the same
+                    // orientation under BFC CERTIFY CCW.
+                    Triangle t = i % 2 == 1 ? new Triangle(v1, v3, v2) : new Triangle(v1, v2, v3); //Flip triangle direction
+                    triangleList.Add(t);
+                    Console.Write("s");
                 }
                 Console.WriteLine();
             }

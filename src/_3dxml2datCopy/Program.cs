@@ -7,12 +7,18 @@ using System.Xml;
 using ICSharpCode.SharpZipLib.Zip;
 using log4net;
 using log4net.Config;
+using _3dxml2dat;
 
 namespace _3dxml2datCopy
 {
     class Program
     {
         protected static readonly ILog log = LogManager.GetLogger(typeof(Program));
+
+        static void Main(string[] args)
+        {
+            new Program().convert(args);
+        }
 
         void convert(string[] args)
         {
@@ -86,7 +92,7 @@ namespace _3dxml2datCopy
                 {
                     // The default output keeps the input's folder and base name with a .dat
                     // extension. For example, C:\m\brick.3dxml becomes C:\m\brick.dat.
-                    outputFileName =  Path.GetDirectoryName(Path.GetFullPath(inputFileName)) + "\\" + Path.GetFileNameWithoutExtension(inputFileName)  + ".dat";
+                    outputFileName =  Path.Combine(Path.GetDirectoryName(Path.GetFullPath(inputFileName)), Path.GetFileNameWithoutExtension(inputFileName)  + ".dat");
                 }
 
                 log.InfoFormat("Input File Name: {0}", inputFileName);
@@ -230,6 +236,19 @@ namespace _3dxml2datCopy
                         X = 0, Y = 0, Z = 0, A = 0.707107, B = -0.408248, C = 0.577351, D = 0, E = -0.816497,
                         F = -0.57735, G = 0.707107, H = 0.408248, I = -0.577351
                     };
+
+                    // Every triangle is transformed, and moved for -ymin, before any of its lines is
+                    // written: the optional lines hold the same vertices.
+                    foreach (var tEntry in partList.SelectMany(p => p.triangleList))
+                    {
+                        tEntry.transform(matrix);
+                        miny = Math.Min(miny, Math.Min(tEntry.V1.V.Y, Math.Min(tEntry.V2.V.Y, tEntry.V3.V.Y)));
+                    }
+                    if (setYmin)
+                    {
+                        foreach (var tEntry in partList.SelectMany(p => p.triangleList))
+                            tEntry.transform(0, yMin - miny, 0);
+                    }
 
                     foreach (var pLEntry in partList)
                     {
@@ -606,183 +625,5 @@ namespace _3dxml2datCopy
             // drawn length equals the normal's length in model units.
             return "2 24 " + this.V + " " + (this.V + this.N);
         }
-    }
-
-    class Vector3D : IEquatable<Vector3D>
-    {
-        private double _X;
-        private double _Y;
-        private double _Z;
-        public double X
-        {
-            get { return this._X; }
-            set { this._X = value; }
-        }
-
-        public double Y
-        {
-            get { return this._Y; }
-            set { this._Y = value; }
-        }
-
-        public double Z
-        {
-            get { return this._Z; }
-            set { this._Z = value; }
-        }
-
-        public override string ToString()
-        {
-            // The comma is replaced because the current culture may use ',' as the decimal
-            // separator. The trailing space separates this point from the next one on the line.
-            return String.Format("{0:0.000000} {1:0.000000} {2:0.000000} ", this.X, this.Y, this.Z).Replace(',', '.');
-        }
-
-        public static Vector3D operator +(Vector3D v1, Vector3D v2)
-        {
-            return new Vector3D { X = v1.X + v2.X, Y = v1.Y + v2.Y, Z = v1.Z + v2.Z };
-        }
-
-        /// <summary>
-        /// This operator calls Equals on the left operand, so comparing a null Vector3D on the left
-        /// throws instead of returning false.
-        /// </summary>
-        public static bool operator ==(Vector3D v1, Vector3D v2) {
-            return v1.Equals(v2);
-        }
-
-        public static bool operator !=(Vector3D v1, Vector3D v2) {
-            return !v1.Equals(v2);
-        }
-
-        public bool Equals(Vector3D other)
-        {
-            return X == other.X && Y == other.Y && Z == other.Z;
-        }
-    }
-
-    class Matrix4D {
-        private double _scale;
-        public double[,] matrix = new double[,]
-                                      {
-                                          {1, 0, 0, 0},
-                                          {0, 1, 0, 0},
-                                          {0, 0, 1, 0},
-                                          {0, 0, 0, 1}
-                                      };
-        public Matrix4D(double scale)
-        {
-            this.S = scale;
-        }
-        public double S
-        {
-            get { return this._scale; }
-            set { this._scale = value; }
-        }
-
-        public double X //@12
-        {
-            get { return matrix[0, 3]; }
-            set { matrix[0, 3] = value; }
-        }
-
-        public double Y //@13
-        {
-            get { return matrix[1, 3]; }
-            set { matrix[1, 3] = value; }
-        }
-
-        public double Z //@14
-        {
-            get { return matrix[2, 3]; }
-            set { matrix[2, 3] = value; }
-        }
-
-        public double A
-        {
-            get { return matrix[0, 0]; }
-            set { matrix[0, 0] = value; }
-        }
-
-        public double B
-        {
-            get { return matrix[0, 1]; }
-            set { matrix[0, 1] = value; }
-        }
-
-        public double C
-        {
-            get { return matrix[0, 2]; }
-            set { matrix[0, 2] = value; }
-        }
-
-        public double D
-        {
-            get { return matrix[1, 0]; }
-            set { matrix[1, 0] = value; }
-        }
-
-        public double E
-        {
-            get { return matrix[1, 1]; }
-            set { matrix[1, 1] = value; }
-        }
-
-        public double F
-        {
-            get { return matrix[1, 2]; }
-            set { matrix[1, 2] = value; }
-        }
-
-        public double G
-        {
-            get { return matrix[2, 0]; }
-            set { matrix[2, 0] = value; }
-        }
-
-        public double H
-        {
-            get { return matrix[2, 1]; }
-            set { matrix[2, 1] = value; }
-        }
-
-        public double I
-        {
-            get { return matrix[2, 2]; }
-            set { matrix[2, 2] = value; }
-        }
-
-        public override string ToString()
-        {
-            // Only the translation is multiplied by S, while the rotation entries are printed
-            // unscaled.
-            return String.Format("{0} {1} {2} {3} {4} {5} {6} {7} {8} {9} {10} {11}", X * S, Y * S, Z * S, A, B, C, D, E, F, G, H, I).Replace(',', '.');
-        }
-
-        public string PositionToString()
-        {
-            return String.Format("{0} {1} {2}", X * S, Y * S, Z * S).Replace(',', '.');
-        }
-
-        public void Mul(Matrix4D n)
-        {
-            double[,] newM = new double[4, 4];
-            for (int y = 0; y < 4; y++)
-            {
-                for (int x = 0; x < 4; x++)
-                {
-                    for (int i = 0; i < 4; i++)
-                    {
-                        // newM[x, y] sums matrix[i, y] times n.matrix[x, i], which gives the
-                        // product n × this stored into this matrix. The order matters because
-                        // matrix products are not commutative.
-                        newM[x, y] += matrix[i, y] * n.matrix[x, i];
-                    }
-                }
-            }
-            matrix = newM;
-        }
-
-
     }
 }
