@@ -180,7 +180,7 @@ namespace _3dxml2dat
             {
                 // If the file opens as a valid zip, it is treated as an archive. Any ZipException
                 // means it is read as plain XML.
-                ZipFile zipF = new ZipFile(inputFileName);
+                using ZipFile zipF = new ZipFile(inputFileName);
                 isZip = zipF.TestArchive(true);
             }
             catch (ICSharpCode.SharpZipLib.Zip.ZipException) {}
@@ -221,7 +221,7 @@ namespace _3dxml2dat
             // Setting the resolver to null stops external DTDs and entities from being fetched
             // while loading.
             doc.XmlResolver = null;
-            doc.Load(input);
+            using (input) doc.Load(input);
 
             XmlElement documentRoot = doc.DocumentElement;
             if (documentRoot != null)
@@ -348,10 +348,17 @@ namespace _3dxml2dat
                     writer.Write((Byte)(0));
 
                 byte[] bytes = System.Convert.FromBase64String(node.InnerText);
-                // Reversing the whole buffer flips the row order and also the byte order inside
-                // each pixel. For RGBA, the loop then rotates each 4-byte group left by one to get
-                // the order TGA expects. That loop needs a length divisible by 4.
+                // Reversing the whole buffer flips the row order, the pixel order inside each row
+                // and the byte order inside each pixel. Reversing each row and then each pixel once
+                // more puts the pixels of a row back in order, their bytes still reversed. For RGBA,
+                // the last loop then rotates each 4-byte group left by one to get the order TGA
+                // expects. That loop needs a length divisible by 4.
                 Array.Reverse(bytes);
+                int pixel = fmt.Contains('A') ? 4 : 3;
+                for (int i = 0; i < height; i++)
+                    Array.Reverse(bytes, i * width * pixel, width * pixel);
+                for (int i = 0; i < bytes.Length; i += pixel)
+                    Array.Reverse(bytes, i, pixel);
                 if (fmt.Contains('A'))
                 {
                     byte t;

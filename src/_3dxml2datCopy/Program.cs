@@ -112,7 +112,7 @@ namespace _3dxml2datCopy
                 // A plain XML file makes the zip constructor throw ZipException, which leaves
                 // isZip false and falls through to reading the file as XML.
                 try { 
-                  ZipFile testZip = new ZipFile(inputFileName);
+                  using ZipFile testZip = new ZipFile(inputFileName);
                   isZip = testZip.TestArchive(true);
                 } catch (ZipException) { 
                 }
@@ -152,7 +152,7 @@ namespace _3dxml2datCopy
                   return;
                 }
 
-                XmlTextReader xtr = new XmlTextReader(inputStream);
+                using XmlTextReader xtr = new XmlTextReader(inputStream);
                 // Without a resolver, external DTDs and entities named in the file are not
                 // fetched.
                 xtr.XmlResolver = null;
