@@ -205,7 +205,7 @@ namespace _3dxml2dat
                         input.Position = 0;
                     }
                 }
-                ((Stream)zis).Close();
+                zis.Close();
             }
             else
             {
@@ -766,7 +766,7 @@ namespace _3dxml2dat
 
         static private double ToDouble(string value)
         {
-            string v = (value == "") ? value = "0"
+            string v = (value == "") ? "0"
                        : value.StartsWith(".") ? "0" + value
                        : value.StartsWith("-.") ? "-0" + value.Substring(1)
                        : value.StartsWith("+.") ? "0" + value.Substring(1)

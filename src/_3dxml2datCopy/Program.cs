@@ -197,8 +197,8 @@ namespace _3dxml2datCopy
                     switch (faces[i])
                     {
                         case "triangles":
-                            Part newTriangleList = Triangles(positions[i], normals[i]);
-                            if (newTriangleList != null) partList.Add(newTriangleList);
+                            Part part = Triangles(positions[i], normals[i]);
+                            if (part != null) partList.Add(part);
                             break;
                         default:
                             log.Warn("Not supported face: " + faces[i]);
@@ -250,11 +250,8 @@ namespace _3dxml2datCopy
                             tEntry.transform(0, yMin - miny, 0);
                     }
 
-                    foreach (var pLEntry in partList)
+                    foreach (var part in partList)
                     {
-                        //Its a part
-                        Part part = pLEntry;
-
                         foreach (var tEntry in part.triangleList)
                         {
                             triangleCounter++;
