@@ -117,7 +117,7 @@ namespace _3dxml2dat
             writer.WriteLine("");
             writer.WriteLine("0 // Needs Work: Clean necessary");
 
-            // The fixed 3x3 rotation maps the model axes onto the CAD library axes. Its columns
+            // The fixed 3x3 rotation maps the model axes onto the LDraw axes. Its columns
             // are unit length, so only the scale factor changes sizes.
             Matrix4D m4d = new Matrix4D(scale)
             {
@@ -959,7 +959,7 @@ namespace _3dxml2dat
         public void transform(Matrix4D m)
         {
             // Positions are scaled by S before the rotation; with the default scale of 25 a unit
-            // step along X becomes about 17.68 in X and Y (25 * 0.7071). Normals below use the
+            // step along X becomes about 17.68 in X and Z (25 * 0.7071). Normals below use the
             // same rotation without S, so they keep their length.
             double x = m.A * m.S * V.X + m.B * m.S * V.Y + m.C * m.S * V.Z + m.X;
             double y = m.D * m.S * V.X + m.E * m.S * V.Y + m.F * m.S * V.Z + m.Y;

@@ -375,7 +375,7 @@ namespace _3dxml2datCopy
         static double ToDouble(string value)
         {
             string temp = value;
-            // An empty token parses as 0, for the reason given where Positions are split.
+            // An empty token, which Split(' ') gives for two spaces in a row, parses as 0.
             // Leading-dot forms get a 0 added so that ".5" becomes "0.5" and "-.5" becomes "-0.5".
             if (temp == "")
             {
@@ -542,9 +542,9 @@ namespace _3dxml2datCopy
         }
 
         /// <summary>
-        /// Equality compares X and Y through Vertex.Equals, which looks only at positions. A null
-        /// operand throws, and OptionalLines.Add compares vertices with ==, which falls back to
-        /// reference equality on Vertex.
+        /// Equality compares X and Y with ==, which on Vertex is reference equality, as in
+        /// OptionalLines.Add; Vertex.Equals, which looks only at positions, is not used. A null
+        /// operand throws.
         /// </summary>
         public static bool operator ==(OptionalLine v1, OptionalLine v2) {
             return v1.Equals(v2);
